@@ -35,8 +35,8 @@ public abstract class MelonMod
 {
     protected MelonMod()
     {
-        MelonInfoAttribute info = GetType().Assembly.GetCustomAttribute<MelonInfoAttribute>();
-        LoggerInstance = new MelonLogger.Instance(info != null ? info.Name : GetType().Name);
+        // The loader only creates mods whose assembly carries MelonInfo.
+        LoggerInstance = new MelonLogger.Instance(GetType().Assembly.GetCustomAttribute<MelonInfoAttribute>().Name);
     }
 
     public MelonLogger.Instance LoggerInstance { get; }
