@@ -17,7 +17,7 @@ namespace NpcHealthBars;
 
 public class NpcHealthBarsMod : MelonMod
 {
-    #region Inited
+    #region Fields
 
     private MelonPreferences_Entry<bool> _enabledPreference;
     private bool _enabled;
@@ -25,7 +25,7 @@ public class NpcHealthBarsMod : MelonMod
     private float _nextScan;
     private Camera _viewCamera;
     private bool _hasLoggedFirstScan;
-    private bool _hasLoggedCameraFallback;
+    private bool _hasLoggedMissingCamera;
 
     private readonly List<TrackedBar> _bars = new List<TrackedBar>();
     private HashSet<int> _activeBehaviourIds = new HashSet<int>();
@@ -82,10 +82,10 @@ public class NpcHealthBarsMod : MelonMod
         if (_viewCamera == null || !_viewCamera.enabled || !_viewCamera.gameObject.activeInHierarchy || !CameraSeesLayer(_viewCamera, barLayer))
             _viewCamera = FindViewCamera(barLayer);
 
-        if (_viewCamera == null && !_hasLoggedCameraFallback)
+        if (_viewCamera == null && !_hasLoggedMissingCamera)
         {
             LoggerInstance.Warning("No active Unity view camera was found; health bars cannot be positioned until a camera is available.");
-            _hasLoggedCameraFallback = true;
+            _hasLoggedMissingCamera = true;
         }
 
         for (int i = _bars.Count - 1; i >= 0; i--)
