@@ -49,7 +49,7 @@ public class NpcHealthBarsMod : MelonMod
         if (!_menuBuilt && Page.Root != null)
         {
             Page.Root.CreatePage("NPC Health Bars", Color.green, 0, true)
-                .CreateBool("Show Health Bars", Color.green, _enabled, new Action<bool>(SetEnabled));
+                .CreateBool("Show Health Bars", Color.green, _enabled, SetEnabled);
             _menuBuilt = true;
         }
 
@@ -565,7 +565,7 @@ public class NpcHealthBarsMod : MelonMod
         if (root == null)
             return;
 
-        foreach (Renderer renderer in (Renderer[])root.GetComponentsInChildren<Renderer>(true))
+        foreach (Renderer renderer in root.GetComponentsInChildren<Renderer>(true))
         {
             if (renderer != null && !list.Contains(renderer))
                 list.Add(renderer);
@@ -577,7 +577,7 @@ public class NpcHealthBarsMod : MelonMod
         if (root == null)
             return;
 
-        foreach (Collider collider in (Collider[])root.GetComponentsInChildren<Collider>(true))
+        foreach (Collider collider in root.GetComponentsInChildren<Collider>(true))
         {
             if (collider != null && !list.Contains(collider))
                 list.Add(collider);
@@ -589,7 +589,7 @@ public class NpcHealthBarsMod : MelonMod
         if (root == null)
             return;
 
-        foreach (Transform child in (Transform[])root.GetComponentsInChildren<Transform>(true))
+        foreach (Transform child in root.GetComponentsInChildren<Transform>(true))
         {
             if (child != null && !list.Contains(child))
                 list.Add(child);
