@@ -547,10 +547,9 @@ public class NpcHealthBarsMod : MelonMod
             float dx = bounds.center.x - closestCenter.x;
             float dz = bounds.center.z - closestCenter.z;
             float dy = bounds.center.y - actorPosition.y;
-            // 0.64 is a squared distance, so this keeps renderers within 0.8 m horizontally of the
-            // closest match. It gathers the other skinned parts of the same body without reaching
-            // neighbouring characters.
-            if (dx * dx + dz * dz > 0.64000005f || dy < -2.5f || dy > 6f || list.Contains(skinned))
+            // Keeps renderers within 0.8 m horizontally of the closest match. It gathers the other
+            // skinned parts of the same body without reaching neighbouring characters.
+            if (dx * dx + dz * dz > 0.8f * 0.8f || dy < -2.5f || dy > 6f || list.Contains(skinned))
                 continue;
 
             list.Add(skinned);
@@ -740,7 +739,7 @@ public class NpcHealthBarsMod : MelonMod
         RectTransform fillRect = fill.GetComponent<RectTransform>();
         Image fillImage = fill.GetComponent<Image>();
         fill.transform.SetParent(barObject.transform, false);
-        fillRect.anchorMin = new Vector2(0f, 0f);
+        fillRect.anchorMin = Vector2.zero;
         fillRect.anchorMax = new Vector2(0f, 1f);
         fillRect.pivot = new Vector2(0f, 0.5f);
         fillRect.anchoredPosition = new Vector2(2f, 0f);
